@@ -247,7 +247,7 @@ namespace ExpressDetection
         /// <returns> string value of the requested instance property</returns>
         public static string GetWmiPropertyValueForEngineService(string serviceName, string wmiNamespace, string propertyName)
         {
-            string engineVersion = string.Empty;
+            string propertyValue = string.Empty;
 
             string queryString = string.Format(
                @"select * from SqlServiceAdvancedProperty where SQLServiceType = 1 and PropertyName = '{0}' and ServiceName = '{1}'", EscapeWql(propertyName), EscapeWql(serviceName));
@@ -258,9 +258,9 @@ namespace ExpressDetection
             {
                 // If several rows match, the last one wins. With no match, the empty string is
                 // returned.
-                engineVersion = service["PropertyStrValue"].ToString();
+                propertyValue = service["PropertyStrValue"].ToString();
             }
-            return engineVersion;
+            return propertyValue;
         }
 
         private static string EscapeWql(string value)
