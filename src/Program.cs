@@ -70,7 +70,7 @@ namespace ExpressDetection
                 StreamWriter fout = new StreamWriter("sqlserverinstances.txt");
 
                 int instances = 0;
-                int version1 = 0;
+                int yearCode = 0;
                 bool bDorrilixDatabase = false;
                 bool bExpressEdition = false;
 
@@ -108,9 +108,9 @@ namespace ExpressDetection
                         // Engine versions start with the major number: "9." maps to 2005 and "10."
                         // maps to 2008.
                         if (version.StartsWith("9."))
-                            version1 = 2005;
+                            yearCode = 2005;
                         else if (version.StartsWith("10."))
-                            version1 = 2008;
+                            yearCode = 2008;
                     }
                 }
 
@@ -129,14 +129,14 @@ namespace ExpressDetection
                 {
                     if (bExpressEdition == false)
                     {
-                        Environment.ExitCode = version1;
+                        Environment.ExitCode = yearCode;
                     }
                     else
                     {
                         // The free edition is marked by adding 10000 to the year code, e.g. 2008 +
-                        // 10000 = 12008. For a version not matched below, version1 stays 0, so the
+                        // 10000 = 12008. For a version not matched above, yearCode stays 0, so the
                         // result is 0 or 10000.
-                        Environment.ExitCode = version1 + 10000;
+                        Environment.ExitCode = yearCode + 10000;
                     }
                 }
 
