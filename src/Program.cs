@@ -47,8 +47,8 @@ namespace ExpressDetection
                 //  Get the service type for SQL Server instances
                 //
               
-                string queryString = string.Format(
-                    "select * from SqlServiceAdvancedProperty where SQLServiceType = 1 and PropertyName = 'instanceID'");
+                string queryString =
+                    "select * from SqlServiceAdvancedProperty where SQLServiceType = 1 and PropertyName = 'instanceID'";
                 ManagementObjectSearcher searcher = new ManagementObjectSearcher(
                                                                 connectString, queryString );
                 if (searcher.Get().Count == 0)
